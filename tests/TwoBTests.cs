@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using HarmonyLib;
 using RoR2;
@@ -11,7 +12,13 @@ public class TwoBTests
     // The plug-in starts once for the whole run, through the example's host.
     private static readonly GameObject Model = Program.StartHost();
 
+    private static readonly Renderer[] Renderers = Model.GetComponentsInChildren<Renderer>(true);
+
+    private static readonly Transform Stomach = ((SkinnedMeshRenderer)Renderers[10]).bones.Single(bone => bone.name == "stomach");
+
     private static SkinDef Skin(string name) => Model.GetComponent<ModelSkinController>().skins.Single(skin => skin.name == name);
+
+    private static Transform[][] BaseBones() => new[] { Renderers[10], Renderers[1] }.Select(renderer => ((SkinnedMeshRenderer)renderer).bones).ToArray();
 
     [Fact]
     public void StartHooksTheGameAndGivesTheDressShirtTheGameShader()
@@ -28,17 +35,41 @@ public class TwoBTests
         var skins = Model.GetComponent<ModelSkinController>().skins;
         Assert.Equal(new[] { "Default", "TwoB", "TwoBSkirtless" }, skins.Select(skin => skin.name));
         Assert.Same(skins, BodyCatalog.skins[(int)BodyCatalog.FindBodyIndex(BodyCatalog.FindBodyPrefab("HuntressBody"))]);
-        var renderers = Model.GetComponentsInChildren<Renderer>(true);
         foreach (var (skin, token, mesh) in new[] { (skins[1], "WELREVAN_SKIN_TWOB_NAME", "twoBeeSkirted"), (skins[2], "WELREVAN_SKIN_TWOBSKIRTLESS_NAME", "twoBee") })
         {
             Assert.Same(skin, TwoBPlugin.SkinDefs[token]);
             Assert.Equal(mesh, skin.meshReplacements[0].mesh.name);
-            Assert.Equal(new[] { renderers[10], renderers[1] }, skin.meshReplacements.Select(replacement => replacement.renderer));
-            Assert.Equal(new[] { renderers[10], renderers[1] }, skin.rendererInfos.Select(info => info.renderer));
+            Assert.Equal(new[] { Renderers[10], Renderers[1] }, skin.meshReplacements.Select(replacement => replacement.renderer));
+            Assert.Equal(new[] { Renderers[10], Renderers[1] }, skin.rendererInfos.Select(info => info.renderer));
             Assert.All(skin.rendererInfos, info => Assert.Equal("dress shirt", info.defaultMaterial.name));
             var activation = Assert.Single(skin.gameObjectActivations);
-            Assert.Same(renderers[11].gameObject, activation.gameObject);
+            Assert.Same(Renderers[11].gameObject, activation.gameObject);
             Assert.False(activation.shouldActivate);
+        }
+    }
+
+    [Fact]
+    public void WearingTwoBHangsTheSevenPiecesOnStomachOnce()
+    {
+        Skin("Default").Apply(Model);
+        var original = BaseBones()[0];
+        var at = Array.IndexOf(original, Stomach);
+        var names = new[] { "skirtfrontmaster", "skirtfrontmaster2", "skirtLMaster", "skirtLMaster2", "skirtbackMaster", "skirtbackMaster2", "skirtbackRMaster" };
+        var stiffness = new[] { 0.077f, 0.077f, 0.077f, 0.109f, 0.132f, 0.136f, 0.077f };
+        for (var apply = 0; apply < 2; apply++)
+        {
+            Skin("TwoB").Apply(Model);
+            var pieces = Stomach.Cast<Transform>().ToArray();
+            Assert.Equal(names, pieces.Select(piece => piece.name));
+            Assert.All(BaseBones(), bones => Assert.Equal(original.Take(at).Concat(pieces).Concat(original.Skip(at)), bones));
+            for (var index = 0; index < pieces.Length; index++)
+            {
+                var dynamicBone = pieces[index].gameObject.GetComponent<DynamicBone>();
+                Assert.Same(pieces[index], dynamicBone.m_Root);
+                Assert.Equal(stiffness[index], dynamicBone.m_Stiffness);
+                Assert.Equal(index < 3 ? "pelvis" : "stomach", Assert.Single(dynamicBone.m_Colliders).name);
+            }
+            Assert.Equal(7, Model.GetComponentsInChildren<DynamicBoneCollider>(true).Length);
         }
     }
 }
