@@ -195,9 +195,9 @@ namespace TwoB
             ModifiedObjects.TryGetValue(modelObject, out var existingModifications);
             try
             {
-                // Only skins registered in SkinDefs carry accessories. Any other skin tears down
-                // what was previously attached.
-                bool model_changed = SkinDefs.TryGetValue(self.nameToken, out var ver);
+                // Only skins registered in SkinDefs that a Modification is keyed to carry
+                // accessories. Any other skin tears down what was previously attached.
+                bool model_changed = SkinDefs.TryGetValue(self.nameToken, out var ver) && ModificationList.Any(modification => modification.parentSkinToken == self.nameToken);
                 if (!model_changed)
                 {
                     if (existingModifications != null)

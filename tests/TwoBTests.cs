@@ -72,4 +72,23 @@ public class TwoBTests
             Assert.Equal(7, Model.GetComponentsInChildren<DynamicBoneCollider>(true).Length);
         }
     }
+
+    [Fact]
+    public void SkinsWithoutPiecesTakeThemOff()
+    {
+        Skin("Default").Apply(Model);
+        var original = BaseBones();
+        foreach (var skinWithoutPieces in new[] { "TwoBSkirtless", "Default" })
+        {
+            Skin("TwoB").Apply(Model);
+            Skin(skinWithoutPieces).Apply(Model);
+            Assert.Equal(original, BaseBones());
+            Assert.Empty(Stomach);
+            Assert.Empty(Model.GetComponentsInChildren<DynamicBone>(true));
+            Assert.Empty(Model.GetComponentsInChildren<DynamicBoneCollider>(true));
+        }
+        Skin("TwoBSkirtless").Apply(Model);
+        Skin("TwoB").Apply(Model);
+        Assert.Equal(7, Stomach.Cast<Transform>().Count());
+    }
 }
