@@ -1,6 +1,6 @@
 // Stand-in for the game's types that the plug-in uses (RoR2, and DynamicBone and DynamicBoneCollider
-// in the global namespace). SkinDef.Apply does the game's part of applying a skin to the objects the
-// skin names; the host fills the body catalogue and makes it available through
+// in the global namespace). SkinDef.Apply does the game's part of applying a skin to an instance of
+// the skin's model; the host fills the body catalogue and makes it available through
 // BodyCatalog.SetBodyPrefabs. DynamicBone and DynamicBoneCollider hold their settings only: no
 // physics runs.
 using System;
@@ -38,21 +38,37 @@ namespace RoR2
         {
         }
 
+        /// <summary>
+        /// Applies the skin to any instance of its model: each renderer and object it names under
+        /// rootObject is found at the same place under modelObject.
+        /// </summary>
         public void Apply(GameObject modelObject)
         {
             foreach (var replacement in meshReplacements)
             {
-                ((SkinnedMeshRenderer)replacement.renderer).sharedMesh = replacement.mesh;
+                InModel(modelObject, replacement.renderer.transform).gameObject.GetComponent<SkinnedMeshRenderer>().sharedMesh = replacement.mesh;
             }
-            foreach (var info in rendererInfos)
+            var infos = rendererInfos.Select(info =>
+            {
+                info.renderer = InModel(modelObject, info.renderer.transform).gameObject.GetComponent<Renderer>();
+                return info;
+            }).ToArray();
+            foreach (var info in infos)
             {
                 info.renderer.sharedMaterial = info.defaultMaterial;
             }
-            modelObject.GetComponent<CharacterModel>().baseRendererInfos = rendererInfos.ToArray();
+            modelObject.GetComponent<CharacterModel>().baseRendererInfos = infos;
             foreach (var activation in gameObjectActivations)
             {
-                activation.gameObject.SetActive(activation.shouldActivate);
+                InModel(modelObject, activation.gameObject.transform).gameObject.SetActive(activation.shouldActivate);
             }
+        }
+
+        private Transform InModel(GameObject modelObject, Transform part)
+        {
+            if (ReferenceEquals(part, rootObject.transform)) return modelObject.transform;
+            var siblingIndex = part.parent.Cast<Transform>().ToList().IndexOf(part);
+            return InModel(modelObject, part.parent).Cast<Transform>().ElementAt(siblingIndex);
         }
 
         public struct GameObjectActivation

@@ -1,8 +1,8 @@
 // Stand-in for the Unity engine (UnityEngine, UnityEngine.Rendering, UnityEngine.AddressableAssets).
 // It holds only the members that the plug-in, the example host and the other stand-ins call, and
 // renders nothing. Objects, transforms, components and asset loading behave as the plug-in expects
-// of the engine: a destroyed object compares false, Instantiate copies a GameObject tree (without
-// its non-Transform components), and AddComponent runs Awake and Start at once.
+// of the engine: a destroyed object compares false, Instantiate copies a GameObject tree (with its
+// components), and AddComponent runs Awake and Start at once.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -40,6 +40,8 @@ namespace UnityEngine
         }
 
         internal virtual void Release() => destroyed = true;
+
+        internal Object Copy() => (Object)MemberwiseClone();
 
         /// <summary>Calls the message method (Awake, Start), public or not, when the object has one.</summary>
         internal static void SendMessage(object target, string methodName)
@@ -87,14 +89,63 @@ namespace UnityEngine
                 .ToArray();
         }
 
+        /// <summary>
+        /// Copies the tree with its components. References to objects inside the tree are pointed
+        /// at their copies, as Unity does.
+        /// </summary>
         internal GameObject Clone()
         {
-            var copy = new GameObject(name) { activeSelf = activeSelf };
-            foreach (Transform child in transform)
+            var copies = new Dictionary<Object, Object>();
+            var copy = CloneTree(copies);
+            foreach (var component in copies.Values.OfType<Component>())
             {
-                child.gameObject.Clone().transform.SetParent(copy.transform, false);
+                RemapFields(component, copies);
             }
             return copy;
+        }
+
+        private GameObject CloneTree(Dictionary<Object, Object> copies)
+        {
+            var copy = new GameObject(name) { activeSelf = activeSelf };
+            copies[this] = copy;
+            copies[transform] = copy.transform;
+            foreach (var component in components.Where(component => component != transform))
+            {
+                copies[component] = copy.Attach((Component)component.Copy());
+            }
+            foreach (Transform child in transform)
+            {
+                child.gameObject.CloneTree(copies).transform.SetParent(copy.transform, false);
+            }
+            return copy;
+        }
+
+        private static void RemapFields(object target, Dictionary<Object, Object> copies)
+        {
+            for (var type = target.GetType(); type != null && type != typeof(Object); type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    field.SetValue(target, Remap(field.GetValue(target), copies));
+                }
+            }
+        }
+
+        /// <summary>The value with each object in it (arrays and structs included) swapped for its copy.</summary>
+        private static object Remap(object value, Dictionary<Object, Object> copies)
+        {
+            if (value is Object original) return copies.TryGetValue(original, out var copy) ? copy : original;
+            if (value is Array array)
+            {
+                var arrayCopy = (Array)array.Clone();
+                for (var index = 0; index < arrayCopy.Length; index++)
+                {
+                    arrayCopy.SetValue(Remap(arrayCopy.GetValue(index), copies), index);
+                }
+                return arrayCopy;
+            }
+            if (value is ValueType && !value.GetType().IsPrimitive && !value.GetType().IsEnum) RemapFields(value, copies);
+            return value;
         }
 
         internal override void Release()
@@ -135,7 +186,7 @@ namespace UnityEngine
     {
         private readonly List<Transform> children = new List<Transform>();
 
-        private Transform parent;
+        public Transform parent { get; private set; }
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
