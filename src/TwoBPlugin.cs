@@ -78,6 +78,8 @@ namespace TwoB
                     Debug.LogWarning("Asset at " + PrefabPath + " was not loaded");
                 }
             }
+
+            public Modification Copy() => (Modification)MemberwiseClone();
         }
 
         private static Dictionary<GameObject, AppliedModifications> ModifiedObjects = new Dictionary<GameObject, AppliedModifications>();
@@ -202,9 +204,7 @@ namespace TwoB
                 {
                     if (existingModifications != null)
                     {
-                        // Clears using LastModelObject, the model most recently given accessories,
-                        // not the modelObject passed to this call.
-                        ClearSkinModifications(LastModelObject, existingModifications);
+                        ClearSkinModifications(modelObject, existingModifications);
                     }
                     return;
                 }
@@ -257,8 +257,9 @@ namespace TwoB
         }
 
         /// <summary>
-        /// Records the model as LastModelObject and applies every registered modification whose
-        /// parentSkinToken matches this skin, in ModificationList order.
+        /// Records the model as LastModelObject and applies a copy of every registered modification
+        /// whose parentSkinToken matches this skin, in ModificationList order. Each model's copies
+        /// hold its own instances and bone ranges.
         /// </summary>
         private static void ApplySkinModifications(SkinDef skindef, GameObject modelObject, AppliedModifications modifications)
         {
@@ -267,7 +268,7 @@ namespace TwoB
             LastModelObject = modelObject;
 
             foreach (var modification in ModificationList) {
-                if (modification.parentSkinToken == skindef.nameToken) ApplyModification(modelObject, characterModel, modification, modifications);
+                if (modification.parentSkinToken == skindef.nameToken) ApplyModification(modelObject, characterModel, modification.Copy(), modifications);
             }
         }
 

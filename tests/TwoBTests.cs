@@ -78,6 +78,7 @@ public class TwoBTests
     {
         Skin("Default").Apply(Model);
         var original = BaseBones();
+        var display = UnityEngine.Object.Instantiate(Model, null, false);
         foreach (var skinWithoutPieces in new[] { "TwoBSkirtless", "Default" })
         {
             Skin("TwoB").Apply(Model);
@@ -90,5 +91,17 @@ public class TwoBTests
         Skin("TwoBSkirtless").Apply(Model);
         Skin("TwoB").Apply(Model);
         Assert.Equal(7, Stomach.Cast<Transform>().Count());
+
+        // A second instance of the model, such as the lobby's display, keeps its own pieces while
+        // the first takes them off.
+        var displayStomach = display.GetComponentsInChildren<Transform>(true).Single(bone => bone.name == "stomach");
+        Skin("TwoB").Apply(display);
+        Skin("Default").Apply(Model);
+        Assert.Equal(original, BaseBones());
+        Assert.Empty(Stomach);
+        Assert.Equal(7, displayStomach.Cast<Transform>().Count());
+        Skin("Default").Apply(display);
+        Assert.Empty(displayStomach);
+        Assert.Equal(original[0].Length, display.GetComponentsInChildren<SkinnedMeshRenderer>(true)[10].bones.Length);
     }
 }
