@@ -15,7 +15,7 @@ namespace DynamicSkinBuilder
             return model.GetComponent<CharacterModel>().baseRendererInfos.Select(info => info.renderer).OfType<SkinnedMeshRenderer>().ToList();
         }
 
-        public static int FindBoneIndex2(Transform bone, List<Transform> bones)
+        public static int FindBoneIndex(Transform bone, List<Transform> bones)
         {
             return bones.IndexOf(bone);
         }

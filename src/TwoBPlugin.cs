@@ -172,14 +172,14 @@ namespace TwoB
             Vector3 Center,
             DynamicBoneCollider.Bound bound,
             float radius,
-            float heaight)
+            float height)
             {
                 this.m_parent_name = parent_name;
                 this.m_Direction = direction;
                 this.m_Center = Center;
                 this.m_Bound = bound;
                 this.m_Radius = radius;
-                this.m_Height = heaight;
+                this.m_Height = height;
             }
         }
 
@@ -227,9 +227,9 @@ namespace TwoB
         {
             // ToList copies the keys first, because removing from the dictionary while enumerating
             // Keys would throw.
-            foreach (var kvp in ModifiedObjects.Keys.Where(el => !el).ToList())
+            foreach (var modelObject in ModifiedObjects.Keys.Where(el => !el).ToList())
             {
-                ModifiedObjects.Remove(kvp);
+                ModifiedObjects.Remove(modelObject);
             };
         }
 
@@ -302,7 +302,7 @@ namespace TwoB
                 // All base renderers are given one shared bone array built from the first
                 // renderer's bones. The splice position is therefore the same for every renderer.
                 var BonesList = renderers[0].bones.ToList();
-                var boneIndex = DynamicSkinHelpers.FindBoneIndex2(Parent, BonesList);
+                var boneIndex = DynamicSkinHelpers.FindBoneIndex(Parent, BonesList);
                 var newBones = DynamicSkinHelpers.BoneArrayBuilder(modification.instance.transform);
                 // Worked example: with the parent at index 5 and 3 new bones, indices 5..7 become
                 // the new bones and the old bone 5 moves to 8. Index 5 and count 3 are stored so
