@@ -199,7 +199,7 @@ namespace TwoB
             {
                 // Only skins registered in SkinDefs that a Modification is keyed to carry
                 // accessories. Any other skin tears down what was previously attached.
-                bool model_changed = SkinDefs.TryGetValue(self.nameToken, out var ver) && ModificationList.Any(modification => modification.parentSkinToken == self.nameToken);
+                bool model_changed = SkinDefs.TryGetValue(self.nameToken, out _) && ModificationList.Any(modification => modification.parentSkinToken == self.nameToken);
                 if (!model_changed)
                 {
                     if (existingModifications != null)
@@ -279,8 +279,6 @@ namespace TwoB
         /// </summary>
         private static void ApplyModification(GameObject modelObject, CharacterModel characterModel, Modification modification, AppliedModifications modifications)
         {
-
-            string bodyName = modification.bodyname;
 
             string parentname = modification.parentname;
 
