@@ -14,11 +14,11 @@ public class TwoBTests
 
     private static readonly Renderer[] Renderers = Model.GetComponentsInChildren<Renderer>(true);
 
-    private static readonly Transform Stomach = ((SkinnedMeshRenderer)Renderers[10]).bones.Single(bone => bone.name == "stomach");
+    private static readonly Transform Stomach = ((SkinnedMeshRenderer)Renderers[Program.BodyRendererIndex]).bones.Single(bone => bone.name == "stomach");
 
     private static SkinDef Skin(string name) => Model.GetComponent<ModelSkinController>().skins.Single(skin => skin.name == name);
 
-    private static Transform[][] BaseBones() => new[] { Renderers[10], Renderers[1] }.Select(renderer => ((SkinnedMeshRenderer)renderer).bones).ToArray();
+    private static Transform[][] BaseBones() => new[] { Renderers[Program.BodyRendererIndex], Renderers[1] }.Select(renderer => ((SkinnedMeshRenderer)renderer).bones).ToArray();
 
     [Fact]
     public void StartHooksTheGameAndGivesTheDressShirtTheGameShader()
@@ -39,8 +39,8 @@ public class TwoBTests
         {
             Assert.Same(skin, TwoBPlugin.SkinDefs[token]);
             Assert.Equal(mesh, skin.meshReplacements[0].mesh.name);
-            Assert.Equal(new[] { Renderers[10], Renderers[1] }, skin.meshReplacements.Select(replacement => replacement.renderer));
-            Assert.Equal(new[] { Renderers[10], Renderers[1] }, skin.rendererInfos.Select(info => info.renderer));
+            Assert.Equal(new[] { Renderers[Program.BodyRendererIndex], Renderers[1] }, skin.meshReplacements.Select(replacement => replacement.renderer));
+            Assert.Equal(new[] { Renderers[Program.BodyRendererIndex], Renderers[1] }, skin.rendererInfos.Select(info => info.renderer));
             Assert.All(skin.rendererInfos, info => Assert.Equal("dress shirt", info.defaultMaterial.name));
             var activation = Assert.Single(skin.gameObjectActivations);
             Assert.Same(Renderers[11].gameObject, activation.gameObject);
@@ -102,6 +102,6 @@ public class TwoBTests
         Assert.Equal(7, displayStomach.Cast<Transform>().Count());
         Skin("Default").Apply(display);
         Assert.Empty(displayStomach);
-        Assert.Equal(original[0].Length, display.GetComponentsInChildren<SkinnedMeshRenderer>(true)[10].bones.Length);
+        Assert.Equal(original[0].Length, display.GetComponentsInChildren<SkinnedMeshRenderer>(true)[Program.BodyRendererIndex].bones.Length);
     }
 }
