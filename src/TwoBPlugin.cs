@@ -84,8 +84,6 @@ namespace TwoB
 
         private static Dictionary<GameObject, AppliedModifications> ModifiedObjects = new Dictionary<GameObject, AppliedModifications>();
 
-        private static GameObject LastModelObject;
-
         class AppliedModifications
         {
             public Stack<Modification> BaseModelModifications = new Stack<Modification>();
@@ -257,15 +255,12 @@ namespace TwoB
         }
 
         /// <summary>
-        /// Records the model as LastModelObject and applies a copy of every registered modification
-        /// whose parentSkinToken matches this skin, in ModificationList order. Each model's copies
-        /// hold its own instances and bone ranges.
+        /// Applies a copy of every registered modification whose parentSkinToken matches this skin,
+        /// in ModificationList order. Each model's copies hold its own instances and bone ranges.
         /// </summary>
         private static void ApplySkinModifications(SkinDef skindef, GameObject modelObject, AppliedModifications modifications)
         {
             var characterModel = modelObject.GetComponent<CharacterModel>();
-
-            LastModelObject = modelObject;
 
             foreach (var modification in ModificationList) {
                 if (modification.parentSkinToken == skindef.nameToken) ApplyModification(modelObject, characterModel, modification.Copy(), modifications);
